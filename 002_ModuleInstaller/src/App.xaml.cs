@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace ModuleInstaller
+{
+    public partial class App : Application
+    {
+    }
+}
