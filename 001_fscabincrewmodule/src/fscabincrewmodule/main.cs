@@ -227,8 +227,7 @@ namespace fscabincrewmodule
 
             string ipLocal = getLocalIP();
             
-            Server s = new Server();
-            s.startListening();
+            server.startListening();
             // Swaps the menu into its running state. endServer restores "Start Server" and removes
             // both of these items.
             simconnect.MenuDeleteSubItem(EVENTS.MAIN_MENU, EVENTS.MENU_START_SERVER);
@@ -246,7 +245,7 @@ namespace fscabincrewmodule
                 // Connecting a UDP socket sends no packet. It only makes Windows pick the outbound
                 // interface, whose address is then read back as the LAN address to show to
                 // clients.
-                socket.Connect("8.8.8.8", 65530);
+                socket.Connect(fsnavmapmodule.Properties.Settings.Default.ProbeAddress, 65530);
                 IPEndPoint endPoint = (IPEndPoint)socket.LocalEndPoint;
                 localIP = endPoint.Address.ToString();
             }
