@@ -78,7 +78,7 @@ namespace Microsoft.FlightSimulator.SimConnect
         readonly List<MenuEntry> menu = new List<MenuEntry>();
         readonly Dictionary<uint, List<Variable>> definitions = new Dictionary<uint, List<Variable>>();
         readonly Dictionary<uint, Type> structs = new Dictionary<uint, Type>();
-        readonly Dictionary<string, string> values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        readonly Dictionary<string, object> values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, uint> systemEvents = new Dictionary<string, uint>(StringComparer.OrdinalIgnoreCase);
         volatile bool disposed;
 
@@ -157,9 +157,8 @@ namespace Microsoft.FlightSimulator.SimConnect
                 data = Activator.CreateInstance(structType);
                 for (int i = 0; i < fields.Length && i < definition.Count; i++)
                 {
-                    string value;
-                    values.TryGetValue(definition[i].Name, out value);
-                    fields[i].SetValue(data, ToValue(definition[i].Type, value));
+                    object value;
+                    fields[i].SetValue(data, values.TryGetValue(definition[i].Name, out value) ? value : ToValue(definition[i].Type, null));
                 }
             }
             uint request = Id(RequestID);
@@ -292,8 +291,7 @@ namespace Microsoft.FlightSimulator.SimConnect
                 string value = assignment.Substring(equals + 1).Trim();
                 try
                 {
-                    ToValue(variable.Type, value);
-                    values[variable.Name] = value;
+                    values[variable.Name] = ToValue(variable.Type, value);
                 }
                 catch (Exception e) when (e is FormatException || e is OverflowException)
                 {
