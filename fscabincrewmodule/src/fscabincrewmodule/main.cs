@@ -41,7 +41,7 @@ namespace fscabincrewmodule
 
         static SimConnect simconnect = null;
         private bool started = false;
-        private fsnavmapmodule.FlightPlan flightPlan = null;
+        private FlightPlan flightPlan = null;
 
         private enum DATA_REQUESTS
         {
@@ -287,7 +287,7 @@ namespace fscabincrewmodule
                 {
                     simconnect.RequestDataOnSimObjectType(DATA_REQUESTS.REQUEST_1, DEFINITIONS.DadesVol, 0, SIMCONNECT_SIMOBJECT_TYPE.USER);
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     return;
                 }
