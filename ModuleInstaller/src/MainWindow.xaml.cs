@@ -176,8 +176,7 @@ namespace ModuleInstaller
         /// </summary>
         private String getPrepar3Dv4AddonsDir()
         {
-            string dataFolder = Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\Prepar3D v4 Add-ons\fsnavmap";
-            return dataFolder;
+            return Environment.GetFolderPath(Environment.SpecialFolder.Personal) + @"\Prepar3D v4 Add-ons\fsnavmap";
         }
 
         private void setupPrepar3Dv4(bool activate)
